@@ -39,8 +39,8 @@ internal static class LauncherTempCleanupRecoveryValidator
             }
 
             string installDir =
-                LauncherTempCleanupRecoveryPaths
-                    .GetInstallationDirectory(expectedLauncherDirectory);
+                ObsaTix.RecoveryPaths
+                    .Installation(expectedLauncherDirectory);
 
             string journalPath =
                 Path.Combine(
@@ -98,8 +98,8 @@ internal static class LauncherTempCleanupRecoveryValidator
             string journalJson =
                 File.ReadAllText(journalPath);
 
-            LauncherTempCleanupRecoveryJournal? journal =
-                JsonSerializer.Deserialize<LauncherTempCleanupRecoveryJournal>(journalJson);
+            ObsaTix.RecoveryJournal? journal =
+                JsonSerializer.Deserialize<ObsaTix.RecoveryJournal>(journalJson);
 
             LauncherTempCleanupValidation structureValidation =
                 LauncherTempCleanupJournalValidator
@@ -131,10 +131,11 @@ internal static class LauncherTempCleanupRecoveryValidator
                     "Recovery journal package SHA256 mismatch.");
             }
 
-            return
-                LauncherTempCleanupInstalledFileValidator.Validate(
-                    expectedLauncherDirectory,
-                    journal);
+            ObsaTix.LauncherCleanupInstalledFilesValidator.Validate(
+                expectedLauncherDirectory,
+                journal);
+
+            return LauncherTempCleanupValidation.Permit();
         }
         catch (Exception ex)
         {

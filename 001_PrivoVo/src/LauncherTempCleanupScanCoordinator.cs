@@ -31,7 +31,7 @@ internal static class LauncherTempCleanupScanCoordinator
             LauncherTempCleanupValidation receiptValidation =
                 LauncherTempCleanupReceiptReader.TryRead(
                     updateDirectory,
-                    out LauncherTempCleanupReceipt? receipt);
+                    out ObsaTix.LauncherCleanupReceipt? receipt);
 
             if (!receiptValidation.Allowed)
             {

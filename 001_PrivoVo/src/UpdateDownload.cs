@@ -259,7 +259,7 @@ internal static class LauncherUpdateUrlPolicy
         }
 
         bool isPublic = source.Scheme == Uri.UriSchemeHttps &&
-            source.Host.Equals("api.veldabex.com", StringComparison.OrdinalIgnoreCase) &&
+            source.Host.Equals("api.launcher-updates.example", StringComparison.OrdinalIgnoreCase) &&
             source.IsDefaultPort;
 
         bool isLocalTest = localTestMode &&

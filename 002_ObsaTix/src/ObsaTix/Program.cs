@@ -12,6 +12,8 @@ internal static class Program
     {
         if (args.Length != 0 && args[0] == "--recover-launcher")
             return RecoveryOnlyEntry.Run(args);
+        if (args.Length == 2 && args[0] == "--preview-backup-cleanup")
+            return BackupCleanupPreview.Run(args[1]);
         return RunMain(args);
     }
 
@@ -659,6 +661,9 @@ internal static class Program
                 source.CopyTo(temp);
                 temp.Flush(flushToDisk: true);
             }
+            // Off Windows the replacement keeps the file mode, so an executable stays executable.
+            if (!OperatingSystem.IsWindows() && File.Exists(destination))
+                File.SetUnixFileMode(replacement, File.GetUnixFileMode(destination));
 
             RecoverySafety.RejectReparsePoints(destination);
             if (File.Exists(destination))

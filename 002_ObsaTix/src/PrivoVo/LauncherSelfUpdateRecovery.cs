@@ -97,6 +97,8 @@ internal static class LauncherSelfUpdateRecovery
             using(var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read))
             using(var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             { input.CopyTo(output); output.Flush(true); }
+            // Off Windows the restored file takes the backup's mode, so the launcher stays executable.
+            if(!OperatingSystem.IsWindows()) File.SetUnixFileMode(temp, File.GetUnixFileMode(source));
             if(!Hash(temp).Equals(record.BackupSha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Recovery staging hash mismatch.");
             Validate(installation, journalPath, context);
             File.Move(temp, destination, true);
