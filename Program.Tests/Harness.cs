@@ -128,6 +128,13 @@ internal sealed class Sandbox : IDisposable
         return (launcher, package, privoVo, obsaTix);
     }
 
+    internal void AssertRestored(string launcher, byte[] privoVo, byte[] obsaTix)
+    {
+        Assert.Equal("Recovered", (string?)JsonNode.Parse(File.ReadAllText(RecoveryJournal))!["Status"]);
+        Assert.Equal(privoVo, File.ReadAllBytes(Path.Combine(launcher, "PrivoVo.exe")));
+        Assert.Equal(obsaTix, File.ReadAllBytes(Path.Combine(launcher, "ObsaTix.exe")));
+    }
+
     internal static byte[] Sign(byte[] data, string key)
     {
         using var rsa = RSA.Create();

@@ -63,9 +63,7 @@ public sealed class LauncherTests
 
         Assert.Equal(0, code);
         Assert.StartsWith("Обнаружено незавершённое обновление лаунчера.", output);
-        Assert.Equal("Recovered", (string?)JsonNode.Parse(File.ReadAllText(sandbox.RecoveryJournal))!["Status"]);
-        Assert.Equal(privoVo, File.ReadAllBytes(Path.Combine(launcher, "PrivoVo.exe")));
-        Assert.Equal(obsaTix, File.ReadAllBytes(Path.Combine(launcher, "ObsaTix.exe")));
+        sandbox.AssertRestored(launcher, privoVo, obsaTix);
     }
 
     [Fact]

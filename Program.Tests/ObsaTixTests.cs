@@ -63,9 +63,7 @@ public sealed class ObsaTixTests
             "--recover-launcher", launcher, "0", package.Zip, package.Manifest, package.Signature).Code;
 
         Assert.Equal(0, code);
-        Assert.Equal("Recovered", (string?)JsonNode.Parse(File.ReadAllText(sandbox.RecoveryJournal))!["Status"]);
-        Assert.Equal(privoVo, File.ReadAllBytes(Path.Combine(launcher, "PrivoVo.exe")));
-        Assert.Equal(obsaTix, File.ReadAllBytes(Path.Combine(launcher, "ObsaTix.exe")));
+        sandbox.AssertRestored(launcher, privoVo, obsaTix);
     }
 
     [Fact]

@@ -31,15 +31,7 @@ namespace System.Windows.Forms
         public int Minimum { get; set; }
         public int Maximum { get; set; } = 100;
         public ProgressBarStyle Style { get; set; }
-
-        private int value;
-        public int Value
-        {
-            get => value;
-            set => this.value = value < Minimum || value > Maximum
-                ? throw new ArgumentOutOfRangeException(nameof(Value))
-                : value;
-        }
+        public int Value { get; set; }
     }
 
     public class Form : Control
