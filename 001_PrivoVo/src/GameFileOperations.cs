@@ -124,12 +124,9 @@ public sealed class GameFileOperations
                 // The current file is moved aside, which is both its backup and its removal.
                 if (File.Exists(target))
                     File.Move(target, target + BackupSuffix);
+                // Staging already made the target's folder.
                 if (op.Action is FileOperationKind.Add or FileOperationKind.Replace)
-                {
-                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                    RecoverySafety.RejectReparsePoints(target);
                     File.Move(target + StagedSuffix, target);
-                }
             }
 
             // From here on the new state stands: Recover only removes the backups.
