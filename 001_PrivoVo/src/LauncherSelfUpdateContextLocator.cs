@@ -26,7 +26,11 @@ internal static class LauncherSelfUpdateContextLocator
             ObsaTix.RecoverySafety.RejectReparsePoints(dir);
             string package = Path.Combine(dir, "update.zip"), manifest = Path.Combine(dir, "launcher-manifest.json"), signature = Path.Combine(dir, "launcher-manifest.sig");
             if (!File.Exists(package) || !File.Exists(manifest) || !File.Exists(signature)) continue;
-            byte[] data = LauncherSelfUpdateRecoveryContext.ReadBounded(manifest, 1024 * 1024), sig = LauncherSelfUpdateRecoveryContext.ReadBounded(signature, 8192);
+            byte[] data, sig;
+            // An empty or oversized manifest or signature, as an interrupted download leaves, is
+            // skipped like an unsigned directory.
+            try { data = LauncherSelfUpdateRecoveryContext.ReadBounded(manifest, 1024 * 1024); sig = LauncherSelfUpdateRecoveryContext.ReadBounded(signature, 8192); }
+            catch (InvalidDataException) { continue; }
             if (!LauncherManifestSignature.Verify(data, sig)) continue;
             using JsonDocument document = JsonDocument.Parse(data);
             // Only the sha256 value of the signed manifest is compared. The package file itself is

@@ -218,13 +218,18 @@ internal static class LauncherSelfUpdateRecovery
             string dest = RecoverySafety.ResolveFile(installation, entry.RelativePath);
             string source = RecoverySafety.ResolveFile(journal.BackupDirectory, entry.RelativePath);
             string staging = RecoverySafety.ResolveFile(installation, ".veldabex-recovery-" + Guid.NewGuid().ToString("N") + ".tmp");
-            using (FileStream input = new(source, FileMode.Open, FileAccess.Read, FileShare.Read))
-            using (FileStream output = new(staging, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            { input.CopyTo(output); output.Flush(true); }
-            if (!Hash(staging).Equals(entry.BackupSha256, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidDataException("Recovery staging hash mismatch.");
-            Validate(installation, journalPath, context);
-            File.Move(staging, dest, true);
+            try
+            {
+                using (FileStream input = new(source, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (FileStream output = new(staging, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                { input.CopyTo(output); output.Flush(true); }
+                if (!Hash(staging).Equals(entry.BackupSha256, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException("Recovery staging hash mismatch.");
+                Validate(installation, journalPath, context);
+                File.Move(staging, dest, true);
+            }
+            // A failure before the move deletes the staging file, so a later run leaves none behind.
+            catch { File.Delete(staging); throw; }
             if (!Hash(dest).Equals(entry.BackupSha256, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Restored SHA256 mismatch.");
         }

@@ -25,8 +25,11 @@ internal static class LauncherSelfUpdateContextLocator
             ObsaTix.RecoverySafety.RejectReparsePoints(directory);
             var package = Path.Combine(directory, "update.zip"); var manifest = Path.Combine(directory, "launcher-manifest.json"); var signature = Path.Combine(directory, "launcher-manifest.sig");
             if(!File.Exists(package) || !File.Exists(manifest) || !File.Exists(signature)) continue;
-            var manifestBytes = LauncherSelfUpdateRecoveryContext.ReadBounded(manifest, 1024*1024);
-            var signatureBytes = LauncherSelfUpdateRecoveryContext.ReadBounded(signature, 8192);
+            byte[] manifestBytes, signatureBytes;
+            // An empty or oversized manifest or signature, as an interrupted download leaves, is
+            // skipped like an unsigned context.
+            try { manifestBytes = LauncherSelfUpdateRecoveryContext.ReadBounded(manifest, 1024*1024); signatureBytes = LauncherSelfUpdateRecoveryContext.ReadBounded(signature, 8192); }
+            catch(InvalidDataException) { continue; }
             // An unsigned or mis-signed context is skipped, not fatal.
             if(!LauncherManifestSignature.Verify(manifestBytes, signatureBytes)) continue;
             using var document = JsonDocument.Parse(manifestBytes);

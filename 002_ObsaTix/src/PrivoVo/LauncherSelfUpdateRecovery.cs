@@ -94,14 +94,19 @@ internal static class LauncherSelfUpdateRecovery
             // Staged in the installation directory under a random name. CreateNew fails rather
             // than reuse an existing file.
             var temp = RecoverySafety.ResolveFile(installation, ".veldabex-recovery-" + Guid.NewGuid().ToString("N") + ".tmp");
-            using(var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read))
-            using(var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            { input.CopyTo(output); output.Flush(true); }
-            // Off Windows the restored file takes the backup's mode, so the launcher stays executable.
-            if(!OperatingSystem.IsWindows()) File.SetUnixFileMode(temp, File.GetUnixFileMode(source));
-            if(!Hash(temp).Equals(record.BackupSha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Recovery staging hash mismatch.");
-            Validate(installation, journalPath, context);
-            File.Move(temp, destination, true);
+            try
+            {
+                using(var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using(var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                { input.CopyTo(output); output.Flush(true); }
+                // Off Windows the restored file takes the backup's mode, so the launcher stays executable.
+                if(!OperatingSystem.IsWindows()) File.SetUnixFileMode(temp, File.GetUnixFileMode(source));
+                if(!Hash(temp).Equals(record.BackupSha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Recovery staging hash mismatch.");
+                Validate(installation, journalPath, context);
+                File.Move(temp, destination, true);
+            }
+            // A failure before the move deletes the staging file, so a retry leaves none behind.
+            catch { File.Delete(temp); throw; }
             if(!Hash(destination).Equals(record.BackupSha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Restored SHA256 mismatch.");
         }
         // Status changes only after both files are restored and verified. A failure midway leaves
