@@ -18,7 +18,7 @@ internal sealed class Sandbox : IDisposable
     private static readonly DirectoryInfo Output = new(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory));
     internal static readonly string Root = Output.Parent!.Parent!.Parent!.Parent!.FullName;
     internal static readonly string Configuration = Output.Parent!.Name;
-    internal static readonly string Build = Path.Combine(Root, "001_PrivoVo", "bin", Configuration, Output.Name);
+    internal static readonly string Build = Path.Combine(Root, "PrivoVo", "bin", Configuration, Output.Name);
     internal static readonly string PrivoVo = Path.Combine(Build, "PrivoVo.exe");
     internal static readonly string ObsaTix = Path.Combine(Build, "ObsaTix.exe");
     internal static readonly byte[] RestartMarkScript =
