@@ -114,9 +114,9 @@ internal static class Program
                             interruptedJournal.PackageSha256);
                     using (var pinnedInterruptedContext = PrivoVo.
                         LauncherSelfUpdateRecoveryContext.Open(
-                            interruptedContext.Item1,
-                            interruptedContext.Item2,
-                            interruptedContext.Item3))
+                            interruptedContext.Package,
+                            interruptedContext.Manifest,
+                            interruptedContext.Signature))
                     {
                         PrivoVo.LauncherSelfUpdateRecovery.Restore(
                             directory, interruptedJournalPath, pinnedInterruptedContext);
@@ -125,7 +125,6 @@ internal static class Program
                 }
             }
 
-            var expectedPackageSha256 = packageSha256;
             var completedJournalPath = Path.Combine(
                 GetInstallationRecoveryDirectory(directory), "recovery.json");
             // A Completed journal for this same package hash whose installed pair still checks out
@@ -136,7 +135,7 @@ internal static class Program
                 var completedJournal = RecoveryJournal.Load(completedJournalPath);
                 if (completedJournal.Status == "Completed" &&
                     !string.IsNullOrWhiteSpace(completedJournal.PackageSha256) &&
-                    string.Equals(completedJournal.PackageSha256, expectedPackageSha256,
+                    string.Equals(completedJournal.PackageSha256, packageSha256,
                         StringComparison.OrdinalIgnoreCase) &&
                     PrivoVo.LauncherSelfUpdateRecovery.IsCompletedPair(
                         directory, completedJournal, pinnedContext))
@@ -199,7 +198,7 @@ internal static class Program
                         !seenEntries.Add(entryName) ||
                         string.IsNullOrEmpty(validationEntry.Name) ||
                         ((validationEntry.ExternalAttributes >> 16) &
-                            unchecked((int)0xF000)) == 0xA000 ||
+                            0xF000) == 0xA000 ||
                         (validationEntry.ExternalAttributes & 0x0400) != 0)
                     {
                         return 16;
@@ -221,8 +220,8 @@ internal static class Program
                 "VeldabexUpdate-" + Guid.NewGuid().ToString("N"));
             try
             {
-            UpdateProgressWindow.Report("Подготовка файлов", 38,
-                "Распаковываем файлы во временную папку и проверяем целостность.");
+                UpdateProgressWindow.Report("Подготовка файлов", 38,
+                    "Распаковываем файлы во временную папку и проверяем целостность.");
                 Directory.CreateDirectory(tempDir);
                 long totalExtracted = 0;
                 package.Position = 0;
