@@ -16,11 +16,11 @@ internal static class RecoveryManager
     public static bool Recover(string launcherDirectory, string journalPath)
     {
         if (!File.Exists(journalPath)) return false;
-        var j=RecoveryJournal.Load(journalPath);
-        if(j.Status is "Completed" or "Recovered") return false;
-        if(j.Status != "Installing")throw new InvalidDataException("Unsupported recovery status: "+j.Status);
+        var journal=RecoveryJournal.Load(journalPath);
+        if(journal.Status is "Completed" or "Recovered") return false;
+        if(journal.Status != "Installing")throw new InvalidDataException("Unsupported recovery status: "+journal.Status);
         var expected=Path.TrimEndingDirectorySeparator(Path.GetFullPath(launcherDirectory));
-        var actual=Path.TrimEndingDirectorySeparator(Path.GetFullPath(j.LauncherDirectory));
+        var actual=Path.TrimEndingDirectorySeparator(Path.GetFullPath(journal.LauncherDirectory));
         if(!string.Equals(expected,actual,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Recovery journal belongs to another installation.");
         var expectedJournal=Path.GetFullPath(Path.Combine(Path.GetDirectoryName(journalPath)!,"recovery.json"));
         if(!string.Equals(Path.GetFullPath(journalPath),expectedJournal,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Unexpected recovery journal filename.");
@@ -28,79 +28,79 @@ internal static class RecoveryManager
         var expectedRoot=RecoveryPaths.Installation(launcherDirectory);
         if(!string.Equals(root,expectedRoot,StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Recovery journal is outside the expected installation directory.");
-        var backupRoot=Path.GetFullPath(j.BackupDirectory);
+        var backupRoot=Path.GetFullPath(journal.BackupDirectory);
         if(!string.Equals(Path.GetDirectoryName(backupRoot),root,StringComparison.OrdinalIgnoreCase)
            || !Path.GetFileName(backupRoot).StartsWith("backup-",StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Recovery backup is outside its recovery directory.");
-        if (j.Files is null) throw new InvalidDataException("Missing recovery file list.");
-        var operations=new List<(string,string,bool)>();var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var f in j.Files)
+        if (journal.Files is null) throw new InvalidDataException("Missing recovery file list.");
+        var operations=new List<(string Target,string Backup,bool ExistedBefore)>();var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var file in journal.Files)
         {
-            if (f is null) throw new InvalidDataException("Recovery journal contains a null file entry.");
-            var source=RecoverySafety.ResolveFile(launcherDirectory,f.RelativePath);
-            var backup=RecoverySafety.ResolveFile(j.BackupDirectory,f.RelativePath);
-            RecoverySafety.RejectReparsePoints(source);RecoverySafety.RejectReparsePoints(backup);
+            if (file is null) throw new InvalidDataException("Recovery journal contains a null file entry.");
+            var target=RecoverySafety.ResolveFile(launcherDirectory,file.RelativePath);
+            var backup=RecoverySafety.ResolveFile(journal.BackupDirectory,file.RelativePath);
+            RecoverySafety.RejectReparsePoints(target);RecoverySafety.RejectReparsePoints(backup);
             // Paths are compared after resolution and ignoring case, so "a/B" and "A/b" are
             // duplicates. This keeps the Single lookups below from finding two entries.
-            if(!seen.Add(source))throw new InvalidDataException("Duplicate recovery path.");
-            if(f.ExistedBefore)
+            if(!seen.Add(target))throw new InvalidDataException("Duplicate recovery path.");
+            if(file.ExistedBefore)
             {
-                if(!File.Exists(backup))throw new IOException("Missing recovery backup: "+f.RelativePath);
+                if(!File.Exists(backup))throw new IOException("Missing recovery backup: "+file.RelativePath);
                 // A SHA-256 digest written as hex is 64 characters, one for each half of its 32
                 // bytes.
-                if(string.IsNullOrWhiteSpace(f.BackupSha256)||f.BackupSha256.Length!=64
-                   ||!f.BackupSha256.All(Uri.IsHexDigit))throw new InvalidDataException("Missing or invalid backup SHA-256: "+f.RelativePath);
-                using var s=File.OpenRead(backup);
+                if(string.IsNullOrWhiteSpace(file.BackupSha256)||file.BackupSha256.Length!=64
+                   ||!file.BackupSha256.All(Uri.IsHexDigit))throw new InvalidDataException("Missing or invalid backup SHA-256: "+file.RelativePath);
+                using var backupStream=File.OpenRead(backup);
                 // Convert.ToHexString returns uppercase, so the comparison ignores case.
-                var hex=Convert.ToHexString(SHA256.HashData(s));
-                if(!string.Equals(hex,f.BackupSha256,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Recovery backup SHA-256 mismatch: "+f.RelativePath);
+                var hex=Convert.ToHexString(SHA256.HashData(backupStream));
+                if(!string.Equals(hex,file.BackupSha256,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Recovery backup SHA-256 mismatch: "+file.RelativePath);
             }
-            operations.Add((source,backup,f.ExistedBefore));
+            operations.Add((target,backup,file.ExistedBefore));
         }
         foreach(var operation in operations)
         {
             // These checks run again just before each change because the first pass happened
             // earlier.
             RecoverySafety.RejectReparsePoints(launcherDirectory);
-            RecoverySafety.RejectReparsePoints(operation.Item1);
-            RecoverySafety.RejectReparsePoints(operation.Item2);
-            if(operation.Item3)
+            RecoverySafety.RejectReparsePoints(operation.Target);
+            RecoverySafety.RejectReparsePoints(operation.Backup);
+            if(operation.ExistedBefore)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(operation.Item1)!);
-                ReplaceFileSafely(operation.Item2,operation.Item1);
-                using(var retained=File.OpenRead(operation.Item1))
+                Directory.CreateDirectory(Path.GetDirectoryName(operation.Target)!);
+                ReplaceFileSafely(operation.Backup,operation.Target);
+                using(var retained=File.OpenRead(operation.Target))
                 {
                     var hex=Convert.ToHexString(SHA256.HashData(retained));
-                    var entry=j.Files.Single(f=>string.Equals(RecoverySafety.ResolveFile(launcherDirectory,f.RelativePath),
-                        operation.Item1,StringComparison.OrdinalIgnoreCase));
+                    var entry=journal.Files.Single(f=>string.Equals(RecoverySafety.ResolveFile(launcherDirectory,f.RelativePath),
+                        operation.Target,StringComparison.OrdinalIgnoreCase));
                     if(!string.Equals(hex,entry.BackupSha256,StringComparison.OrdinalIgnoreCase))
                         throw new InvalidDataException("Restored file SHA256 mismatch.");
                 }
             }
-            else if(File.Exists(operation.Item1))
+            else if(File.Exists(operation.Target))
             {
                 // A file the update added is deleted only when it still matches the hash recorded
                 // at install. If it is already gone, there is nothing to do.
-                RecoverySafety.RejectReparsePoints(operation.Item1);
-                var entry=j.Files.Single(f=>string.Equals(RecoverySafety.ResolveFile(launcherDirectory,f.RelativePath),
-                    operation.Item1,StringComparison.OrdinalIgnoreCase));
+                RecoverySafety.RejectReparsePoints(operation.Target);
+                var entry=journal.Files.Single(f=>string.Equals(RecoverySafety.ResolveFile(launcherDirectory,f.RelativePath),
+                    operation.Target,StringComparison.OrdinalIgnoreCase));
                 if(string.IsNullOrWhiteSpace(entry.InstalledSha256)||entry.InstalledSha256.Length!=64
                    ||!entry.InstalledSha256.All(Uri.IsHexDigit))
                     throw new InvalidDataException("Cannot safely remove unverified installed file.");
-                using(var retained=File.OpenRead(operation.Item1))
+                using(var retained=File.OpenRead(operation.Target))
                 {
                     var hex=Convert.ToHexString(SHA256.HashData(retained));
                     if(!string.Equals(hex,entry.InstalledSha256,StringComparison.OrdinalIgnoreCase))
                         throw new InvalidDataException("Installed file changed since update.");
                 }
-                RecoverySafety.RejectReparsePoints(operation.Item1);
-                File.Delete(operation.Item1);
+                RecoverySafety.RejectReparsePoints(operation.Target);
+                File.Delete(operation.Target);
             }
         }
         // The status changes only after every operation succeeds. On an exception the journal
         // stays "Installing", and a rerun repeats the work: restores overwrite again and deletes
         // skip missing files.
-        j.Status="Recovered";RecoveryJournal.Save(journalPath,j);return true;
+        journal.Status="Recovered";RecoveryJournal.Save(journalPath,journal);return true;
     }
     /// <summary>
     /// The backup is copied, not moved, so it survives for a retry. The destination is replaced
