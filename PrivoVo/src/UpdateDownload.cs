@@ -128,10 +128,7 @@ internal static class LauncherUpdateDownloader
 
             while (true)
             {
-                ValueTask<int> readTask =
-                    input.ReadAsync(buffer, cancellationToken);
-
-                int read = await readTask;
+                int read = await input.ReadAsync(buffer, cancellationToken);
 
                 if (read == 0)
                 {
@@ -155,12 +152,9 @@ internal static class LauncherUpdateDownloader
                     null,
                     0);
 
-                ValueTask writeTask =
-                    output.WriteAsync(
-                        buffer.AsMemory(0, read),
-                        cancellationToken);
-
-                await writeTask;
+                await output.WriteAsync(
+                    buffer.AsMemory(0, read),
+                    cancellationToken);
 
                 // Reports are throttled to about one per 256 KiB, plus one when the total reaches
                 // Content-Length. For example, 1 MiB read in 64 KiB chunks yields four reports.

@@ -111,14 +111,13 @@ public sealed class Updater
             foreach (GameFileOperation op in manifest.Operations!)
                 if (op.Action is FileOperationKind.Add or FileOperationKind.Replace)
                 {
-                    Uri d = HttpsUri(new Uri(manifestUri, op.Url).AbsoluteUri);
+                    Uri payloadUri = HttpsUri(new Uri(manifestUri, op.Url).AbsoluteUri);
                     // HttpsUri already forced the scheme, so matching host and port pins payloads
                     // to the manifest origin.
-                    if (d.Host != manifestUri.Host || d.Port != manifestUri.Port) throw new InvalidDataException("Payload must use the manifest HTTPS origin.");
+                    if (payloadUri.Host != manifestUri.Host || payloadUri.Port != manifestUri.Port) throw new InvalidDataException("Payload must use the manifest HTTPS origin.");
                 }
-            HttpClient universalClient = transport;
             await operationEngine.ExecuteAsync(manifestBytes, signature,
-                (op, token) => universalClient.GetStreamAsync(HttpsUri(new Uri(manifestUri, op.Url).AbsoluteUri), token), ct);
+                (op, token) => transport.GetStreamAsync(HttpsUri(new Uri(manifestUri, op.Url).AbsoluteUri), token), ct);
             operationEngine.Recover();
             progress.Report((100, "Client updated: " + manifest.Version));
             return manifest.Version;
@@ -199,13 +198,12 @@ public sealed class Updater
             if (File.Exists(target) && (File.GetAttributes(target) & FileAttributes.ReparsePoint) != 0)
                 throw new InvalidDataException("Файл патча является символической ссылкой.");
             // Fixed suffix next to the target, so the final move stays on the same volume.
-            string temp = target + ".veldabex-download";
-            if (File.Exists(temp) && (File.GetAttributes(temp) & FileAttributes.ReparsePoint) != 0)
+            string tempPath = target + ".veldabex-download";
+            if (File.Exists(tempPath) && (File.GetAttributes(tempPath) & FileAttributes.ReparsePoint) != 0)
                 throw new InvalidDataException("Временный файл является символической ссылкой.");
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            Directory.CreateDirectory(directory);
 
             diagnostics("DOWNLOAD START: " + file.Path);
-            string tempPath = target + ".veldabex-download";
             // The finally block removes the temp file on any failure, including cancellation and a
             // hash mismatch.
             try
