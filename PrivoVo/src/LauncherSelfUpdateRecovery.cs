@@ -62,7 +62,7 @@ internal sealed class LauncherSelfUpdateRecoveryContext : IDisposable
             {
                 if (!Names.Contains(entry.FullName, StringComparer.OrdinalIgnoreCase)
                     || InstalledHashes.ContainsKey(entry.FullName) || entry.Length <= 0 || entry.Length > 512L << 20
-                    || ((entry.ExternalAttributes >> 16) & 61440) == 40960 || (entry.ExternalAttributes & 1024) != 0)
+                    || ((entry.ExternalAttributes >> 16) & 61440) == 40960 || ((FileAttributes)entry.ExternalAttributes & FileAttributes.ReparsePoint) != 0)
                     throw new InvalidDataException("Unsafe ZIP entry.");
                 // checked() throws on overflow. The running total is capped at 1 GiB (1L << 30),
                 // so two 512 MiB entries fit exactly.

@@ -18,14 +18,14 @@ internal static class LauncherTempCleanupScanCoordinator
     {
         try
         {
-            LauncherTempCleanupValidation segmentValidation =
+            LauncherTempCleanupValidation pathValidation =
                 LauncherTempCleanupValidator.ValidatePath(
                     updateDirectory,
                     expectedUpdateRoot);
 
-            if (!segmentValidation.Allowed)
+            if (!pathValidation.Allowed)
             {
-                return segmentValidation;
+                return pathValidation;
             }
 
             LauncherTempCleanupValidation receiptValidation =
