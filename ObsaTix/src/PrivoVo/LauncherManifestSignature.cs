@@ -36,7 +36,7 @@ internal static class LauncherManifestSignature
             using var reader = new StreamReader(stream);
             var publicKey = reader.ReadToEnd();
             using var rsa = RSA.Create();
-            rsa.ImportFromPem(publicKey.AsSpan());
+            rsa.ImportFromPem(publicKey);
             // RSA-PSS over SHA-256.
             if(rsa.VerifyData(manifestBytes, signatureBytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
                 return true;

@@ -36,9 +36,9 @@ internal sealed class LauncherSelfUpdateRecoveryContext : IDisposable
         foreach(var property in document.RootElement.EnumerateObject())
             if(!root.TryAdd(property.Name, property.Value))
                 throw new InvalidDataException("Duplicate manifest field.");
-        if(!root.TryGetValue("version", out var versionElement) || !System.Version.TryParse(versionElement.GetString(), out _) ||
+        if(!root.TryGetValue("version", out var versionElement) || !Version.TryParse(versionElement.GetString(), out _) ||
            !root.TryGetValue("url", out var urlElement) || !LauncherUpdateUrlPolicy.IsAllowed(urlElement.GetString()!) ||
-           !root.TryGetValue("sha256", out var hashElement) || !IsHash(hashElement.GetString()!))
+           !root.TryGetValue("sha256", out var hashElement) || !IsHash(hashElement.GetString()))
             throw new InvalidDataException("Invalid signed recovery context.");
         ObsaTix.RecoverySafety.RejectReparsePoints(PackagePath);
         Package = new FileStream(PackagePath, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -94,7 +94,7 @@ internal sealed class LauncherSelfUpdateRecoveryContext : IDisposable
     /// <summary>
     /// Exactly 64 hex digits in either case. Null gives false.
     /// </summary>
-    internal static bool IsHash(string hash) => hash?.Length == 64 && hash.All(Uri.IsHexDigit);
+    internal static bool IsHash(string? hash) => hash?.Length == 64 && hash.All(Uri.IsHexDigit);
 
     internal static byte[] ReadBounded(string path, int limit)
     {
