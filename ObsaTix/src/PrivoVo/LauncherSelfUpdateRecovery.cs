@@ -8,7 +8,7 @@ internal static class LauncherSelfUpdateRecovery
     internal static string Canonical(string path) => Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
     internal static string Hash(string path)
     {
-        ObsaTix.RecoverySafety.RejectReparsePoints(path);
+        RecoverySafety.RejectReparsePoints(path);
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         return Convert.ToHexString(SHA256.HashData(stream));
     }
@@ -29,7 +29,7 @@ internal static class LauncherSelfUpdateRecovery
                !context.InstalledHashes.TryGetValue(file.RelativePath, out var hash) ||
                !string.Equals(file.InstalledSha256, hash, StringComparison.OrdinalIgnoreCase))
                 return false;
-            var path = ObsaTix.RecoverySafety.ResolveFile(installation, file.RelativePath);
+            var path = RecoverySafety.ResolveFile(installation, file.RelativePath);
             if(!File.Exists(path) || !Hash(path).Equals(hash, StringComparison.OrdinalIgnoreCase)) return false;
         }
         return true;
